@@ -1,6 +1,6 @@
 namespace VelleLor.Server;
 
-public static class StudioServer
+public static partial class StudioServer
 {
     public static readonly string Versione = typeof(StudioServer).Assembly.GetName().Version is { } v
         ? $"{v.Major}.{v.Minor}.{v.Build}" : "?";

@@ -434,5 +434,18 @@ ALTER TABLE pratiche ADD COLUMN autorizzazione_comune TEXT;
 ALTER TABLE pratiche ADD COLUMN numero_funerale TEXT;
 ALTER TABLE pratiche ADD COLUMN numero_certificati TEXT;
 ALTER TABLE pratiche ADD COLUMN fuori_sede TEXT;            -- '1' = sì",
+
+        // --- 11: utenti dell'applicazione (la porta d'accesso, Utenti.cs) ---
+        @"CREATE TABLE utenti (
+    id TEXT PRIMARY KEY,
+    nome TEXT NOT NULL,
+    ruolo TEXT NOT NULL DEFAULT 'operatore', -- amministratore | operatore
+    permessi TEXT,                      -- aree separate da virgola: pratiche, foto, documenti
+    pin_hash TEXT NOT NULL,             -- sale e impronta PBKDF2 del PIN, mai il PIN
+    attivo INTEGER NOT NULL DEFAULT 1,
+    created_at TEXT NOT NULL,
+    updated_at TEXT NOT NULL,
+    deleted INTEGER NOT NULL DEFAULT 0
+);",
     };
 }

@@ -40,6 +40,37 @@ public static partial class Prova
         cmd.ExecuteNonQuery();
     }
 
+    /// <summary>Chiede al server lo stato della prova con la chiave (quella data, o quella salvata).
+    /// Torna null se è andata, altrimenti il motivo.</summary>
+    public static async Task<string?> Controlla(Database db, string? chiave = null)
+    {
+        var k = chiave ?? Strumenti.Leggi(db).GetValueOrDefault("evviria_chiave");
+        if (string.IsNullOrWhiteSpace(k))
+            return "Collega il programma a EvviRia: Impostazioni → Collegamento a EvviRia";
+        using var msg = new HttpRequestMessage(HttpMethod.Post, AiEvviria.IndirizzoAttuale() + "/licenza/prova")
+        {
+            Content = new StringContent(JsonSerializer.Serialize(new { chiave = k, pc = Environment.MachineName }),
+                System.Text.Encoding.UTF8, "application/json"),
+        };
+        msg.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", k.Trim());
+        try
+        {
+            using var r = await Http.SendAsync(msg);
+            JsonElement j = default;
+            try { j = JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement.Clone(); } catch (JsonException) { }
+            string? T(string n) => j.ValueKind == JsonValueKind.Object && j.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+            if (!r.IsSuccessStatusCode) return T("errore") ?? "Chiave non accettata";
+            Scrivi(db, "prova_scade", T("prova_scade") ?? "");
+            Scrivi(db, "prova_scaduta", j.ValueKind == JsonValueKind.Object && j.TryGetProperty("prova_scaduta", out var s) && s.ValueKind == JsonValueKind.True ? "1" : "");
+            if (chiave is not null) Scrivi(db, "evviria_chiave", chiave);
+            return null;
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+        {
+            return "Nessuna connessione a internet";
+        }
+    }
+
     // ----- rotte HTTP -----
     public static void Registra(WebApplication app, Database db)
     {

@@ -124,7 +124,7 @@ public static class AiEvviria
 
     // Chiamata con corpo JSON e risposta JSON (es. preventivo): stringa JSON nel corpo,
     // nodo JSON di risposta. stato = 0 significa chiave assente.
-    public static async Task<(int stato, JsonNode? nodo)> ChiamaJson(Database db, HttpMethod metodo, string percorso, object? corpo)
+    public static async Task<(int stato, JsonNode? nodo)> ChiamaJson(Database db, HttpMethod metodo, string percorso, object? corpo = null)
     {
         var (stato, contenuto, _, errore) = await Chiama(
             db, metodo, percorso,

@@ -1,0 +1,89 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using VelleLor.Server;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace VelleLor.Tests;
+
+/// <summary>Un VelleLor come lo avvia il programma (StudioServer.Crea), su una porta libera di
+/// loopback e con una cartella dati temporanea; si parla con lui in HTTP.</summary>
+public sealed class Studio : IAsyncDisposable
+{
+    public string Dati { get; }
+    public HttpClient Http { get; }
+    public CookieContainer Biscotti { get; } = new();
+    private readonly WebApplication _app;
+
+    private Studio(string dati, WebApplication app, int porta)
+    {
+        Dati = dati;
+        _app = app;
+        Http = new HttpClient(new HttpClientHandler { CookieContainer = Biscotti, AllowAutoRedirect = false })
+        { BaseAddress = new Uri($"http://127.0.0.1:{porta}") };
+    }
+
+    public static int PortaLibera()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var p = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return p;
+    }
+
+    /// <summary>In demo (il file versione-demo nella cartella dati) tutto è aperto tranne la grafica.</summary>
+    public static async Task<Studio> Avvia(bool demo = true)
+    {
+        var dati = Path.Combine(Path.GetTempPath(), "vellelor-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dati);
+        if (demo) File.WriteAllText(Path.Combine(dati, "versione-demo"), "");
+        var porta = PortaLibera();
+        var app = StudioServer.Crea(new[] { "--Logging:LogLevel:Default=Warning" }, dati, porta);
+        await app.StartAsync();
+        return new Studio(dati, app, porta);
+    }
+
+    public async Task<(HttpStatusCode stato, JsonElement json)> Manda(HttpMethod metodo, string percorso, object? corpo = null)
+    {
+        using var msg = new HttpRequestMessage(metodo, percorso);
+        if (corpo is HttpContent c) msg.Content = c;
+        else if (corpo is not null) msg.Content = JsonContent.Create(corpo);
+        using var r = await Http.SendAsync(msg);
+        var testo = await r.Content.ReadAsStringAsync();
+        JsonElement j = default;
+        try { j = JsonDocument.Parse(testo).RootElement.Clone(); } catch (JsonException) { }
+        return (r.StatusCode, j);
+    }
+
+    public Task<(HttpStatusCode stato, JsonElement json)> Get(string p) => Manda(HttpMethod.Get, p);
+    public Task<(HttpStatusCode stato, JsonElement json)> Post(string p, object? corpo = null) => Manda(HttpMethod.Post, p, corpo ?? new { });
+    public Task<(HttpStatusCode stato, JsonElement json)> Put(string p, object corpo) => Manda(HttpMethod.Put, p, corpo);
+
+    /// <summary>Una pratica nuova; torna il suo id.</summary>
+    public async Task<string> Pratica(object? corpo = null)
+    {
+        var (stato, j) = await Post("/api/pratiche", corpo ?? new { cognome = "Rossi", nome = "Mario" });
+        Assert.Equal(HttpStatusCode.Created, stato);
+        return j.GetProperty("id").GetString()!;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        Http.Dispose();
+        await _app.StopAsync();
+        await _app.DisposeAsync();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(Dati, true); } catch (IOException) { }
+    }
+}
+
+public static class Json
+{
+    public static string? S(this JsonElement j, string k) =>
+        j.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+    public static string? Campo(this JsonElement j, string k) => j.GetProperty("campi").S(k);
+}
