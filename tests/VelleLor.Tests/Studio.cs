@@ -38,6 +38,7 @@ public sealed class Studio : IAsyncDisposable
     /// <summary>In demo (il file versione-demo nella cartella dati) tutto è aperto tranne la grafica.</summary>
     public static async Task<Studio> Avvia(bool demo = true)
     {
+        Sostituto.Avvia();
         var dati = Path.Combine(Path.GetTempPath(), "vellelor-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dati);
         if (demo) File.WriteAllText(Path.Combine(dati, "versione-demo"), "");
@@ -79,6 +80,24 @@ public sealed class Studio : IAsyncDisposable
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         try { Directory.Delete(Dati, true); } catch (IOException) { }
     }
+}
+
+/// <summary>Il sostituto di EvviRia (stubs/EvviRia) in questo processo: VelleLor lo trova con le sue variabili.</summary>
+public static class Sostituto
+{
+    private static readonly Lazy<string> Indirizzo = new(() =>
+    {
+        var porta = Studio.PortaLibera();
+        var app = EvviRia.EvviRiaLocale.Crea(new[] { "--Logging:LogLevel:Default=Warning" }, porta);
+        app.StartAsync().GetAwaiter().GetResult();
+        var u = $"http://127.0.0.1:{porta}";
+        Environment.SetEnvironmentVariable("VELLELOR_API", u);
+        Environment.SetEnvironmentVariable("EVVIRIA_CDN", u);
+        Environment.SetEnvironmentVariable("EVVIRIA_ASSISTENTE", u + "/assistente/api/guida");
+        return u;
+    });
+
+    public static string Avvia() => Indirizzo.Value;
 }
 
 public static class Json
