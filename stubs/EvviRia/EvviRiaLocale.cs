@@ -1,7 +1,8 @@
 // SOSTITUTO LOCALE (stand-in) dei server EvviRia che VelleLor chiama: non è il servizio vero.
 // Questo file: licenze (rifiutano sempre), servizio AI (portafoglio in memoria, testi fatti da ciò
 // che arriva), versioni, magazzino (rimanda ciò che riceve) e l'assistente di aiuto.
-// Il CDN dei santini sta in Santi.cs; documenti, modelli e casella dei telefoni in Documenti.cs e Casella.cs.
+// Il CDN dei santini sta in Santi.cs; documenti e modelli in Documenti.cs (i fogli in Fogli.cs);
+// la casella dei telefoni in Casella.cs.
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -124,6 +125,8 @@ public static class EvviRiaLocale
         });
 
         Santi.Registra(app);
+        Documenti.Registra(app);
+        Casella.Registra(app);
         return app;
     }
 
