@@ -3,6 +3,8 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using VelleLor.Server;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -45,14 +47,39 @@ public sealed class Studio : IAsyncDisposable
         var porta = PortaLibera();
         var app = StudioServer.Crea(new[] { "--Logging:LogLevel:Default=Warning" }, dati, porta);
         await app.StartAsync();
+        // senza demo e senza chiave la licenza passa da "avvio" ad "accedi": si aspetta che lo dica
+        for (var i = 0; !demo && Licenza.Stato != "accedi" && i < 200; i++) await Task.Delay(25);
         return new Studio(dati, app, porta);
+    }
+
+    /// <summary>Apre la licenza con una risposta propria del test al server delle licenze (il sostituto
+    /// rifiuta sempre): un piccolo server qui dentro risponde a /licenza/accedi e /licenza/sessione/apri.</summary>
+    public async Task ApriLicenza()
+    {
+        var porta = PortaLibera();
+        var b = WebApplication.CreateBuilder(new[] { "--Logging:LogLevel:Default=Warning" });
+        b.WebHost.UseUrls($"http://127.0.0.1:{porta}");
+        await using var licenza = b.Build();
+        licenza.MapPost("/licenza/{**resto}", () => Results.Ok(new { token = "MS-TESTT-TESTT-TESTT-TESTT", sessione = "sessione-di-prova" }));
+        await licenza.StartAsync();
+        Environment.SetEnvironmentVariable("VELLELOR_API", $"http://127.0.0.1:{porta}");
+        try
+        {
+            var (stato, j) = await Post("/api/licenza/accedi", new { email = "agenzia@example.it", password = "prova" });
+            Assert.Equal("ok", j.S("stato"));
+        }
+        finally { Environment.SetEnvironmentVariable("VELLELOR_API", Sostituto.Avvia()); }
     }
 
     public async Task<(HttpStatusCode stato, JsonElement json)> Manda(HttpMethod metodo, string percorso, object? corpo = null)
     {
         using var msg = new HttpRequestMessage(metodo, percorso);
         if (corpo is HttpContent c) msg.Content = c;
-        else if (corpo is not null) msg.Content = JsonContent.Create(corpo);
+        else if (corpo is not null)
+        {
+            msg.Content = JsonContent.Create(corpo);
+            await msg.Content.LoadIntoBufferAsync();   // con la lunghezza, come fa il browser
+        }
         using var r = await Http.SendAsync(msg);
         var testo = await r.Content.ReadAsStringAsync();
         JsonElement j = default;
@@ -105,4 +132,11 @@ public static class Json
     public static string? S(this JsonElement j, string k) =>
         j.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
     public static string? Campo(this JsonElement j, string k) => j.GetProperty("campi").S(k);
+
+    /// <summary>I dati che il server ha messo nella pagina al posto di __DATI__.</summary>
+    public static JsonElement Dati(string html)
+    {
+        var a = html.IndexOf("const DATI = ", StringComparison.Ordinal) + 13;
+        return JsonDocument.Parse(html[a..html.IndexOf(";\n", a, StringComparison.Ordinal)]).RootElement.Clone();
+    }
 }
