@@ -187,8 +187,7 @@ public static class Utenti
         // Chi entra deve poter gestire gli utenti: se ce n'è uno attivo, almeno un amministratore attivo.
         if (errori.Count == 0)
         {
-            var dopo = Tutti(db).Where(u => u.id != id).Append(new Utente(id ?? "", nome!, ruolo, permessi, attivo)).ToList();
-            if (dopo.Any(u => u.attivo) && !dopo.Any(u => u.attivo && u.ruolo == "amministratore"))
+            if (SenzaAmministratore(Tutti(db).Where(u => u.id != id).Append(new Utente(id ?? "", nome!, ruolo, permessi, attivo))))
                 errori["ruolo"] = "Serve almeno un amministratore attivo";
         }
         if (errori.Count > 0) return Results.BadRequest(Pratiche.Errore("Controlla i campi segnati", errori));
@@ -219,10 +218,13 @@ public static class Utenti
         return esistente is null ? Results.Created("/api/utenti/" + id, salvato) : Results.Ok(salvato);
     }
 
+    // Utenti attivi ma nessun amministratore attivo: nessuno potrebbe più gestirli.
+    private static bool SenzaAmministratore(IEnumerable<Utente> utenti) =>
+        utenti.Any(u => u.attivo) && !utenti.Any(u => u.attivo && u.ruolo == "amministratore");
+
     private static IResult Elimina(Database db, string id)
     {
-        var resto = Tutti(db).Where(u => u.id != id).ToList();
-        if (resto.Any(u => u.attivo) && !resto.Any(u => u.attivo && u.ruolo == "amministratore"))
+        if (SenzaAmministratore(Tutti(db).Where(u => u.id != id)))
             return Results.BadRequest(Pratiche.Errore("Serve almeno un amministratore attivo"));
         using var c = db.Apri();
         using var tx = c.BeginTransaction();
