@@ -80,6 +80,8 @@ public class DocumentiTest
         var compila = Json.Dati(await s.Http.GetStringAsync($"/admin/pratiche/{p}/moduli/predef-delega"));
         Assert.Equal("Rossi", compila.GetProperty("valori").S("pratica.cognome"));
         Assert.Equal("Casa Funeraria", compila.GetProperty("valori").S("agenzia.nome"));
+        var (stato, j) = await s.Post("/admin/modelli-documenti/predef-delega/chat", new { messaggio = "Va bene così?" });
+        Assert.Equal(HttpStatusCode.OK, stato);   // anche il modulo predefinito ha la sua analisi per l'agente
 
         var salvato = await Salva(s, p);
         var pdf = await s.Http.GetByteArrayAsync(salvato.S("pdf"));
@@ -89,9 +91,10 @@ public class DocumentiTest
         var firma = salvato.S("firma")!;
         var pagina = Json.Dati(await s.Http.GetStringAsync(firma));
         Assert.Equal("S1", pagina.GetProperty("firmatari")[0].S("id"));
-        var (stato, _) = await s.Post(firma, new { firme = new { } });
+        (stato, j) = await s.Post(firma, new { firme = new { } });
         Assert.Equal(HttpStatusCode.UnprocessableEntity, stato);   // manca la firma del familiare
-        (stato, var j) = await s.Post(firma, new { firme = new { S1 = Firma } });
+        Assert.StartsWith("Manca la firma: Familiare", j.S("errore"));  // il motivo del servizio documenti
+        (stato, j) = await s.Post(firma, new { firme = new { S1 = Firma } });
         Assert.Equal(HttpStatusCode.OK, stato);
         Assert.Equal("/#pratica/" + p, j.S("torna"));
         Assert.Contains("Firmato da Familiare", System.Text.Encoding.Latin1.GetString(await s.Http.GetByteArrayAsync(j.S("pdf"))));

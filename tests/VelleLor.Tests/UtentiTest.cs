@@ -46,9 +46,6 @@ public class UtentiTest
         Assert.NotNull(j.Campo("ruolo"));
         Assert.NotNull(j.Campo("permessi"));
         Assert.NotNull(j.Campo("pin"));
-        // il primo non può essere un operatore: nessuno potrebbe più gestire gli utenti
-        (stato, j) = await s.Post("/api/utenti", new { nome = "Op", ruolo = "operatore", pin = "1234" });
-        Assert.Equal("Serve almeno un amministratore attivo", j.Campo("ruolo"));
 
         var (_, admin) = await s.Post("/api/utenti", new { nome = "Anna", ruolo = "amministratore", pin = "1234" });
         Assert.DoesNotContain("pin", admin.GetRawText());

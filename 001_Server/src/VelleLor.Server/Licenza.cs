@@ -104,7 +104,7 @@ public static class Licenza
         j is { ValueKind: JsonValueKind.Object } o && o.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
     /// <summary>La data della prova e se è scaduta, come la dice il server.</summary>
-    private static void SalvaProva(Database db, JsonElement? j)
+    internal static void SalvaProva(Database db, JsonElement? j)
     {
         if (j is not ({ ValueKind: JsonValueKind.Object } o) || !o.TryGetProperty("prova_scade", out var scade)) return;
         Scrivi(db, "prova_scade", scade.ValueKind == JsonValueKind.String ? scade.GetString() ?? "" : "");

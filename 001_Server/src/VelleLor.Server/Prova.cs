@@ -60,8 +60,7 @@ public static partial class Prova
             try { j = JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement.Clone(); } catch (JsonException) { }
             string? T(string n) => j.ValueKind == JsonValueKind.Object && j.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
             if (!r.IsSuccessStatusCode) return T("errore") ?? "Chiave non accettata";
-            Scrivi(db, "prova_scade", T("prova_scade") ?? "");
-            Scrivi(db, "prova_scaduta", j.ValueKind == JsonValueKind.Object && j.TryGetProperty("prova_scaduta", out var s) && s.ValueKind == JsonValueKind.True ? "1" : "");
+            Licenza.SalvaProva(db, j);
             if (chiave is not null) Scrivi(db, "evviria_chiave", chiave);
             return null;
         }

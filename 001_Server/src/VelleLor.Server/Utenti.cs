@@ -184,12 +184,6 @@ public static class Utenti
         var pin = Testo(corpo, "pin");
         if (pin is null && id is null) errori["pin"] = "Scegli un PIN";
         else if (pin is not null && (pin.Length is < 4 or > 8 || !pin.All(char.IsAsciiDigit))) errori["pin"] = "Il PIN ha da 4 a 8 cifre";
-        // Chi entra deve poter gestire gli utenti: se ce n'è uno attivo, almeno un amministratore attivo.
-        if (errori.Count == 0)
-        {
-            if (SenzaAmministratore(Tutti(db).Where(u => u.id != id).Append(new Utente(id ?? "", nome!, ruolo, permessi, attivo))))
-                errori["ruolo"] = "Serve almeno un amministratore attivo";
-        }
         if (errori.Count > 0) return Results.BadRequest(Pratiche.Errore("Controlla i campi segnati", errori));
 
         id ??= Guid.NewGuid().ToString();
@@ -218,14 +212,8 @@ public static class Utenti
         return esistente is null ? Results.Created("/api/utenti/" + id, salvato) : Results.Ok(salvato);
     }
 
-    // Utenti attivi ma nessun amministratore attivo: nessuno potrebbe più gestirli.
-    private static bool SenzaAmministratore(IEnumerable<Utente> utenti) =>
-        utenti.Any(u => u.attivo) && !utenti.Any(u => u.attivo && u.ruolo == "amministratore");
-
     private static IResult Elimina(Database db, string id)
     {
-        if (SenzaAmministratore(Tutti(db).Where(u => u.id != id)))
-            return Results.BadRequest(Pratiche.Errore("Serve almeno un amministratore attivo"));
         using var c = db.Apri();
         using var tx = c.BeginTransaction();
         using (var cmd = c.CreateCommand())

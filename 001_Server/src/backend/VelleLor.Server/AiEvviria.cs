@@ -111,11 +111,14 @@ public static class AiEvviria
             using var cts = attesa == null ? null : new CancellationTokenSource(attesa.Value);
             using var risposta = await Http.SendAsync(msg, cts?.Token ?? CancellationToken.None);
             var corpo = await risposta.Content.ReadAsByteArrayAsync();
+            string? errore = null;
+            if (!risposta.IsSuccessStatusCode)
+                try { using var corpoErrore = JsonDocument.Parse(corpo); errore = corpoErrore.RootElement.TryGetProperty("errore", out var e) ? e.GetString() : null; } catch (JsonException) { }
             return (
                 (int)risposta.StatusCode,
                 corpo,
                 risposta.Content.Headers.ContentType?.MediaType,
-                null
+                errore
             );
         }
         catch (TaskCanceledException) { return (504, null, null, null); }
