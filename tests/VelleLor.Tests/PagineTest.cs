@@ -10,6 +10,8 @@ public class PagineTest
     {
         await using var s = await Studio.Avvia();
         Assert.Contains("/api/pratiche", await s.Http.GetStringAsync("/"));
+        Assert.Contains("/api/impostazioni", await s.Http.GetStringAsync("/agenzia.html"));
+        Assert.Contains("/api/schermi/codice", await s.Http.GetStringAsync("/sale.html"));
         foreach (var p in new[] { "index", "totem", "sala", "libro" })
         {
             using var r = await s.Http.GetAsync($"/schermi/{p}.html");
