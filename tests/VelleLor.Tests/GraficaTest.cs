@@ -70,4 +70,28 @@ public class GraficaTest
         var brutta = new MultipartFormDataContent { { new ByteArrayContent("no"u8.ToArray()), "image", "x.txt" } };
         Assert.Equal(HttpStatusCode.BadRequest, (await s.Post("/admin/api/santi", brutta)).stato);
     }
+
+    [Fact]
+    public async Task Modelli_del_ricordino_ultimi_manifesti_e_riga_dei_familiari()
+    {
+        await using var s = await Studio.Avvia(demo: false);
+        await s.ApriLicenza();
+        var p = await s.Pratica();
+        Assert.Equal(HttpStatusCode.BadRequest, (await s.Post("/admin/api/ricordino-templates", new { name = "Vuoto" })).stato);
+        await s.Post("/admin/api/ricordino-templates", new { name = "Lora", canvas_fronte = "{\"f\":1}", canvas_retro = "{\"r\":1}", format = "8x12" });
+        var (_, modelli) = await s.Get("/admin/api/ricordino-templates");
+        Assert.Equal(("{\"f\":1}", "{\"r\":1}", "8x12"), (modelli[0].S("dati"), modelli[0].S("dati_retro"), modelli[0].S("format")));
+        await s.Manda(HttpMethod.Delete, "/admin/api/ricordino-templates/" + modelli[0].GetProperty("id"));
+        Assert.Equal(0, (await s.Get("/admin/api/ricordino-templates")).json.GetArrayLength());
+
+        await s.Post($"/admin/pratiche/{p}/manifesto", new { canvas_json = "{}", preview = Anteprima });
+        var (_, salvati) = await s.Get("/admin/api/manifesti-salvati");
+        Assert.Equal(("Rossi Mario", p), (salvati[0].S("nome"), salvati[0].S("pratica_id")));
+
+        var (_, frase) = await s.Post($"/admin/pratiche/{p}/manifesto/genera-frase-familiari", new { fraseLocale = "la moglie Anna" });
+        Assert.Equal("Ne danno il triste annuncio la moglie Anna", frase.S("fraseFamiliari"));   // il testo del servizio AI
+        var (stato, j) = await s.Manda(HttpMethod.Delete, "/admin/api/santi/1000001");
+        Assert.Equal(HttpStatusCode.Forbidden, stato);   // un santo della libreria non si elimina
+        Assert.NotNull(j.S("message"));
+    }
 }

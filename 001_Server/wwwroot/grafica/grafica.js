@@ -63,3 +63,24 @@ function galleria(foto, scegli) {
   d.innerHTML = foto.map(f => `<img src="${esc(f.url)}" height="90" style="cursor:pointer;margin:2px">`).join('') || 'Nessuna foto nella pratica.';
   d.onclick = ev => { if (ev.target.tagName === 'IMG') { scegli(ev.target.getAttribute('src')); d.hidden = true; } };
 }
+
+// Le immagini da mettere nel riquadro della foto: i santi (prima la libreria EvviRia, poi quelli caricati
+// dall'agenzia) e le immagini dell'agenzia per categoria. Qui si caricano e si eliminano.
+async function immagini(metti) {
+  const d = document.getElementById('immagini');
+  const santi = (await api('GET', '/admin/api/santi')).j, altre = (await api('GET', '/admin/api/manifest-assets')).j;
+  const voce = (url, nome, togli) => `<figure style="display:inline-block;margin:2px"><img src="${esc(url)}" height="70" alt="" data-metti="${esc(url)}" style="cursor:pointer">
+    <figcaption>${esc(nome)} <button data-togli="${esc(togli)}">Elimina</button></figcaption></figure>`;
+  d.innerHTML = `<p>Clicca un'immagine per metterla nel riquadro della foto.</p><h3>Santi</h3>`
+    + santi.map(x => voce(x.url || x.file, x.nome, '/admin/api/santi/' + x.id)).join('')
+    + `<form data-carica="/admin/api/santi"><input type="file" name="image" accept="image/png,image/jpeg,image/webp" required> <input name="name" placeholder="Nome del santo"> <button>Carica un santo</button></form>`
+    + [...new Set(altre.map(x => x.categoria))].map(c => `<h3>Immagini · ${esc(c)}</h3>` + altre.filter(x => x.categoria === c).map(x => voce(x.path, x.nome, '/admin/api/manifest-assets/' + x.id)).join('')).join('')
+    + `<form data-carica="/admin/api/manifest-assets"><input type="file" name="image" accept="image/png,image/jpeg,image/webp" required> <input name="name" placeholder="Nome"> <input name="categoria" placeholder="Categoria (es. cornici)"> <button>Carica un'immagine</button></form>
+    <p id="immagini-esito"></p>`;
+  const esito = r => { if (r.ok) immagini(metti); else document.getElementById('immagini-esito').textContent = messaggio(r); };
+  d.onclick = async ev => {
+    if (ev.target.dataset.metti) metti(ev.target.dataset.metti);
+    if (ev.target.dataset.togli) esito(await api('DELETE', ev.target.dataset.togli));
+  };
+  d.querySelectorAll('form').forEach(f => f.onsubmit = async ev => { ev.preventDefault(); esito(await api('POST', f.dataset.carica, new FormData(f))); });
+}
