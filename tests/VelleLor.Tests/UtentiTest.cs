@@ -47,16 +47,19 @@ public class UtentiTest
         Assert.NotNull(j.Campo("permessi"));
         Assert.NotNull(j.Campo("pin"));
 
-        var (_, admin) = await s.Post("/api/utenti", new { nome = "Anna", ruolo = "amministratore", pin = "1234" });
-        Assert.DoesNotContain("pin", admin.GetRawText());
-        await s.Post("/api/accesso", new { id = admin.S("id"), pin = "1234" });
-        (stato, var op) = await s.Post("/api/utenti", new { nome = "Luca", ruolo = "operatore", permessi = new[] { "foto" }, pin = "5678" });
-        Assert.Equal(HttpStatusCode.Created, stato);
-
+        // il primo utente è un operatore: finché non c'è un amministratore attivo, chi è entrato ne nomina uno
+        var (_, op) = await s.Post("/api/utenti", new { nome = "Luca", ruolo = "operatore", permessi = new[] { "foto" }, pin = "5678" });
         await s.Post("/api/accesso", new { id = op.S("id"), pin = "5678" });
+        (stato, var admin) = await s.Post("/api/utenti", new { nome = "Anna", ruolo = "amministratore", pin = "1234" });
+        Assert.Equal(HttpStatusCode.Created, stato);
+        Assert.DoesNotContain("pin", admin.GetRawText());
+
         (stato, _) = await s.Get("/api/utenti");
         Assert.Equal(HttpStatusCode.Forbidden, stato);
         (stato, _) = await s.Manda(HttpMethod.Delete, "/api/utenti/" + admin.S("id"));
         Assert.Equal(HttpStatusCode.Forbidden, stato);
+        await s.Post("/api/accesso", new { id = admin.S("id"), pin = "1234" });
+        (stato, _) = await s.Get("/api/utenti");
+        Assert.Equal(HttpStatusCode.OK, stato);
     }
 }

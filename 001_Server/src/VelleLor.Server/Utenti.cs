@@ -150,9 +150,11 @@ public static class Utenti
         app.MapDelete("/api/utenti/{id}", (HttpContext ctx, string id) => NonAmministratore(db, ctx) ?? Elimina(db, id));
     }
 
-    // Una volta chiesto l'accesso, gli utenti li gestisce solo un amministratore.
+    // Una volta chiesto l'accesso, gli utenti li gestisce solo un amministratore; finché non ce n'è uno attivo,
+    // chi è entrato (così si può sempre nominarne uno).
     private static IResult? NonAmministratore(Database db, HttpContext ctx) =>
-        !Richiesto(db) || Corrente(db, ctx) is { ruolo: "amministratore" } ? null
+        !Richiesto(db) || Corrente(db, ctx) is { } u
+            && (u.ruolo == "amministratore" || !Tutti(db).Any(x => x.attivo && x.ruolo == "amministratore")) ? null
             : Results.Json(Pratiche.Errore("Solo un amministratore gestisce gli utenti"), statusCode: 403);
 
     private static string? Testo(JsonElement corpo, string k) =>

@@ -81,6 +81,21 @@ function esc(s) {
   return String(s ?? '').replace(/[&<>"']/g, c => ({ '&': '&amp;', '<': '&lt;', '>': '&gt;', '"': '&quot;', "'": '&#39;' }[c]));
 }
 
+// L'aspetto scelto sull'Agenzia per gli schermi (stile di /api/schermi/dati e /api/libro/dati): i colori del tema
+// (il classico lascia quelli della pagina), la cornice della foto del defunto (i selettori in "foto": ovale o
+// rettangolare) e il logo nell'<img id="logo">.
+const TEMI_SCHERMI = { carrara: ['#f3f0ea', '#2a2a2a'], notte: ['#000', '#ddd'], verde: ['#1f3a2d', '#f1efe6'] };
+function stileSchermo(s, foto) {
+  if (!s) return;
+  const [sfondo, testo] = TEMI_SCHERMI[s.stile] || [];
+  const regole = document.getElementById('stile-schermo') || document.head.appendChild(Object.assign(document.createElement('style'), { id: 'stile-schermo' }));
+  regole.textContent = (sfondo ? `body{background:${sfondo};color:${testo}} ` : '')
+    + `${foto}{border-radius:${s.cartiglio === 'rett' ? '4px' : '50%'}} #logo{max-height:5rem}`;
+  const logo = document.getElementById('logo');
+  logo.hidden = !s.url;
+  if (s.url && logo.getAttribute('src') !== s.url) logo.src = s.url;
+}
+
 // Una tela su cui si firma col dito o col mouse; .png() dà l'immagine (data URL), null se vuota.
 function tela(canvas) {
   const g = canvas.getContext('2d');

@@ -20,6 +20,7 @@ async function aggiorna() {
   if (r.status === 401) { location.href = '/schermi/index.html'; return; }
   const j = await r.json();
   document.getElementById('agenzia').textContent = j.agenzia;
+  stileSchermo(j.stile, 'article img');
   document.getElementById('ora').textContent = new Date(j.ora).toLocaleString('it-IT', { weekday: 'long', day: 'numeric', month: 'long', hour: '2-digit', minute: '2-digit' });
   const occupate = (j.defunti || []).filter(s => s.defunto);
   document.getElementById('sale').innerHTML = occupate
