@@ -93,7 +93,7 @@ function stileSchermo(s, foto) {
     + `${foto}{border-radius:${s.cartiglio === 'rett' ? '4px' : '50%'}} #logo{max-height:5rem}`;
   const logo = document.getElementById('logo');
   logo.hidden = !s.url;
-  if (s.url && logo.getAttribute('src') !== s.url) logo.src = s.url;
+  if (s.url) logo.src = s.url;
 }
 
 // Una tela su cui si firma col dito o col mouse; .png() dà l'immagine (data URL), null se vuota.
