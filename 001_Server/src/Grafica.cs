@@ -95,7 +95,7 @@ WHERE pratica_id = $p AND tipo = 'manifesto' AND parent_id IS NOT NULL ORDER BY 
             {
                 main,
                 collegati,
-                count_pubblicati = collegati.Count
+                count_pubblicati = collegati.Count(x => Convert.ToInt64(x["is_public"]) == 1)
             }, Js);
         });
 
@@ -353,7 +353,7 @@ $@"<div id=""banner-foto-principale"" style=""background:rgba(200,169,110,.12);b
 
         html = html.Replace("__FONT_FACE_AGENZIA__", "")
                    .Replace("__OPZIONI_FONT__", opzioni.ToString())
-                   .Replace("__FORMATO__", formato)
+                   .Replace("__FORMATO__", System.Text.Encodings.Web.JavaScriptEncoder.Default.Encode(formato))   // sta in una stringa JS
                    .Replace("<option value=\"" + formato + "\">", "<option value=\"" + formato + "\" selected>")
                    .Replace("__NOME_DEFUNTO__", nomeDefunto)
                    .Replace("__BANNER_FOTO__", bloccoFotoPrincipale)

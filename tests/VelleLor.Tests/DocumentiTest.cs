@@ -216,6 +216,7 @@ public class DocumentiTest
         var allegato = await Manda(new { tipo = "allegato", pratica_app_id = app, utente_id = admin.S("id"), dispositivo = "telefono di Anna",
             dati = new { tipo_documento = "ci_defunto" }, file = new[] { new { nome = "ci.pdf", mime = "application/pdf", base64 = Convert.ToBase64String("%PDF-1.4"u8.ToArray()) } } });
         var vietata = await Manda(new { tipo = "nuova_pratica", utente_id = op.S("id"), dispositivo = "telefono di Luca", dati = new { campi = new { cognome = "X", nome = "Y" } } });
+        var senzaUtente = await Manda(new { tipo = "nuova_pratica", dispositivo = "telefono", dati = new { campi = new { cognome = "X", nome = "Y" } } });
 
         await s.Post("/api/telefoni/sincronizza");
         async Task<JsonElement> Esito(string id)
@@ -235,6 +236,7 @@ public class DocumentiTest
         var no = await Esito(vietata);
         Assert.False(no.GetProperty("ok").GetBoolean());
         Assert.Equal("telefono di Luca non ha il permesso per le pratiche", no.S("errore"));
+        Assert.Equal("telefono non ha il permesso per le pratiche", (await Esito(senzaUtente)).S("errore"));   // con gli utenti sul PC
 
         var (_, p) = await s.Get("/api/pratiche/" + pratica);
         Assert.Equal("Fabbri", p.S("cognome"));

@@ -35,6 +35,10 @@ public class GraficaTest
         var png = await s.Http.GetByteArrayAsync(collegati.GetProperty("main").S("pdf_path"));
         Assert.Equal(Convert.FromBase64String(Anteprima[22..]), png);
         Assert.Equal(HttpStatusCode.NotFound, (await s.Post("/admin/pratiche/nessuna/manifesto", new { canvas_json = "{}" })).stato);
+
+        await s.Post($"/admin/pratiche/{p}/manifesto", new { canvas_json = "{}", format = "<b>a3p</b>" });
+        var pagina = await s.Http.GetStringAsync($"/grafica/manifesto?pratica={p}");
+        Assert.DoesNotContain("<b>a3p</b>", pagina);   // il formato salvato entra nella pagina come testo
     }
 
     [Fact]

@@ -17,6 +17,8 @@ public class UtentiTest
         var (_, admin) = await s.Post("/api/utenti", new { nome = "Anna", ruolo = "amministratore", pin = "1234" });
         (stato, _) = await s.Get("/api/pratiche");
         Assert.Equal(HttpStatusCode.Unauthorized, stato);
+        (stato, _) = await s.Get("/API/Pratiche");   // le rotte non badano alle maiuscole, la porta nemmeno
+        Assert.Equal(HttpStatusCode.Unauthorized, stato);
         Assert.True((await s.Get("/api/accesso")).json.GetProperty("richiesto").GetBoolean());
         (stato, _) = await s.Post("/api/accesso", new { id = admin.S("id"), pin = "9999" });
         Assert.Equal(HttpStatusCode.Unauthorized, stato);
@@ -34,6 +36,12 @@ public class UtentiTest
         await s.Post("/api/accesso/esci");
         (stato, _) = await s.Get("/api/pratiche");
         Assert.Equal(HttpStatusCode.Unauthorized, stato);
+
+        // dopo cinque PIN sbagliati di fila anche quello giusto aspetta qualche minuto
+        for (var i = 0; i < 5; i++) await s.Post("/api/accesso", new { id = admin.S("id"), pin = "000" + i });
+        (stato, j) = await s.Post("/api/accesso", new { id = admin.S("id"), pin = "1234" });
+        Assert.Equal(HttpStatusCode.TooManyRequests, stato);
+        Assert.StartsWith("Troppi tentativi", j.S("errore"));
     }
 
     [Fact]

@@ -202,10 +202,12 @@ public static class Sale
         if (CerimoniaFinita(pratica["funerale_data"] as string, pratica["funerale_ora"] as string, DateTime.Now))
             return Results.BadRequest(Pratiche.Errore("Il funerale di questa pratica è già passato: correggi data e ora del funerale"));
 
+        using var tx = c.BeginTransaction();   // il controllo della sala libera sta nella stessa transazione
         // se stiamo "mettendolo" in una sala, togliamolo da quelle eventualmente già occupate
         string? occupante;
         using (var cmd = c.CreateCommand())
         {
+            cmd.Transaction = tx;
             cmd.CommandText = "SELECT pratica_id FROM sale WHERE id = $id AND deleted = 0";
             cmd.Parameters.AddWithValue("$id", salaId);
             var es = cmd.ExecuteScalar();
@@ -215,7 +217,6 @@ public static class Sale
         if (occupante != null && occupante != praticaId)
             return Results.Conflict(Pratiche.Errore("La sala è occupata: liberala prima di mettere un altro defunto"));
 
-        using var tx = c.BeginTransaction();
         var vecchie = new List<string>();
         using (var cmd = c.CreateCommand())
         {

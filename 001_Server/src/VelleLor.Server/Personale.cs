@@ -242,7 +242,9 @@ public static class Personale
             if (v.GetValueOrDefault(campo) is not null) continue;
             using var cmd = c.CreateCommand();
             cmd.Transaction = tx;
-            cmd.CommandText = "SELECT id FROM personale WHERE predefinito = $p AND attivo = 1 AND deleted = 0 LIMIT 1";
+            // il direttore predefinito dev'essere un direttore tecnico, come quello scelto a mano
+            cmd.CommandText = "SELECT id FROM personale WHERE predefinito = $p AND attivo = 1 AND deleted = 0"
+                + " AND ($p != 'direttore' OR ruolo = 'direttore_tecnico') LIMIT 1";
             cmd.Parameters.AddWithValue("$p", predefinito);
             if (cmd.ExecuteScalar() is not string pid) continue;
             Esegui(c, tx, $"UPDATE pratiche SET {campo} = $x WHERE id = $id", ("$x", pid), ("$id", id));

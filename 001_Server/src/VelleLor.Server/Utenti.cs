@@ -24,6 +24,8 @@ public static class Utenti
 
     // Le sessioni aperte: cookie → utente (in memoria: a ogni avvio si entra di nuovo)
     private static readonly ConcurrentDictionary<string, string> Sessioni = new();
+    // I PIN sbagliati di fila per utente: dopo cinque si aspetta (un PIN di 4 cifre si indovinerebbe presto)
+    private static readonly ConcurrentDictionary<string, (int volte, DateTime fino)> Sbagliati = new();
 
     public static string NomeArea(string area) => Aree.GetValueOrDefault(area, area);
 
@@ -57,8 +59,10 @@ public static class Utenti
     private static bool Libera(string p) => p == "/api/stato" || p.StartsWith("/api/accesso") || p.StartsWith("/api/licenza")
         || p.StartsWith("/api/prova") || p.StartsWith("/api/guida") || p == "/api/aggiornamento" || p == "/api/schermi/abbina";
 
-    private static bool DaProteggere(string p) => p.StartsWith("/api/") || p.StartsWith("/admin/")
-        || p.StartsWith("/grafica/") || p.StartsWith("/media/");
+    // come le rotte, senza badare a maiuscole e minuscole
+    private static bool DaProteggere(string p) => p.StartsWith("/api/", StringComparison.OrdinalIgnoreCase)
+        || p.StartsWith("/admin/", StringComparison.OrdinalIgnoreCase)
+        || p.StartsWith("/grafica/", StringComparison.OrdinalIgnoreCase) || p.StartsWith("/media/", StringComparison.OrdinalIgnoreCase);
 
     public static void UsaControllo(WebApplication app, Database db)
     {
@@ -126,8 +130,15 @@ public static class Utenti
                 cmd.Parameters.AddWithValue("$id", id);
                 impronta = cmd.ExecuteScalar() as string;
             }
+            if (Sbagliati.TryGetValue(id, out var s) && s.volte >= 5 && s.fino > DateTime.UtcNow)
+                return Results.Json(Pratiche.Errore("Troppi tentativi: riprova tra qualche minuto"), statusCode: 429);
             if (impronta is null || !PinGiusto(pin, impronta))
+            {
+                if (impronta is not null) Sbagliati.AddOrUpdate(id, (1, DateTime.UtcNow.AddMinutes(5)),
+                    (_, v) => (v.fino > DateTime.UtcNow ? v.volte + 1 : 1, DateTime.UtcNow.AddMinutes(5)));
                 return Results.Json(Pratiche.Errore("Utente o PIN non corretti"), statusCode: 401);
+            }
+            Sbagliati.TryRemove(id, out _);
             var token = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).Replace('+', '-').Replace('/', '_').TrimEnd('=');
             Sessioni[token] = id;
             ctx.Response.Cookies.Append(Cookie, token, new CookieOptions { HttpOnly = true, SameSite = SameSiteMode.Strict, Path = "/" });

@@ -177,9 +177,9 @@ public static class Casella
         string? praticaId = m["pratica"]?.GetValue<string>() ?? (nuove.TryGetValue(paId, out var n) ? n : null);
         string disp = m["dispositivo"]?.GetValue<string>() ?? "telefono";
 
-        // Permesso dell'utente che manda, letto al momento.
+        // Permesso dell'utente che manda, letto al momento; con gli utenti sul PC un messaggio senza utente non passa.
         string? uid = m["utente_id"]?.GetValue<string>();
-        if (uid != null && tipo != null && AreaMessaggio.TryGetValue(tipo, out var area))
+        if ((uid != null || Utenti.Richiesto(db)) && tipo != null && AreaMessaggio.TryGetValue(tipo, out var area))
         {
             var u = Utenti.Tutti(db).FirstOrDefault(x => x.id == uid);
             bool consentito = u is { attivo: true } && (Utenti.Puo(u, area)

@@ -261,10 +261,11 @@ public static class Schermi
             using (var cmd = c.CreateCommand())
             {
                 cmd.Transaction = tx;
-                cmd.CommandText = "UPDATE codici_abbinamento SET usato_at = $t WHERE codice = $c";
+                cmd.CommandText = "UPDATE codici_abbinamento SET usato_at = $t WHERE codice = $c AND usato_at IS NULL";
                 cmd.Parameters.AddWithValue("$t", Database.Adesso());
                 cmd.Parameters.AddWithValue("$c", codice);
-                cmd.ExecuteNonQuery();
+                if (cmd.ExecuteNonQuery() == 0)   // un'altra richiesta l'ha appena usato
+                    return Results.BadRequest(Pratiche.Errore("Codice non valido o scaduto: generane uno nuovo dal programma"));
             }
             using (var cmd = c.CreateCommand())
             {
