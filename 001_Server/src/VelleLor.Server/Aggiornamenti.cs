@@ -11,7 +11,7 @@ public static class Aggiornamenti
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(15) };
 
-    private sealed record Pacchetto(string file, string sha256, long byte_);
+    private sealed record Pacchetto(string file, string sha256, long @byte);
 
     /// <summary>Indirizzo dei pacchetti indicato dal server delle versioni, se è https.</summary>
     private static string _base;
@@ -72,7 +72,7 @@ public static class Aggiornamenti
                     disponibile,
                     novita,
                     file = pac?.file,
-                    dimensioneMb = pac is null ? 0 : Math.Round(pac.byte_ / 1048576.0, 1),
+                    dimensioneMb = pac is null ? 0 : Math.Round(pac.@byte / 1048576.0, 1),
                     volevoInFinestra = pac?.file.Contains("Aggiornamento") ?? false,
                     // L'installazione da qui funziona solo su Windows.
                     aggiornabile = OperatingSystem.IsWindows()

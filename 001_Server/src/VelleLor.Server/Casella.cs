@@ -14,7 +14,7 @@ namespace VelleLor.Server;
 public static class Casella
 {
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(2) };
-    static readonly SemaphoreSlim Giro_ = new(1, 1);
+    static readonly SemaphoreSlim GiroInCorso = new(1, 1);
     public static string Stato { get; private set; } = "non collegato";
 
     static readonly JsonSerializerOptions Js = new() { PropertyNamingPolicy = null };
@@ -125,7 +125,7 @@ public static class Casella
     {
         string? chiave = Chiave(db);
         if (chiave == null) { Stato = "non collegato"; return 0; }
-        if (!await Giro_.WaitAsync(0)) return 0;
+        if (!await GiroInCorso.WaitAsync(0)) return 0;
         try
         {
             // pratiche appena create → pratica_app_id del telefono in attesa → id qui
@@ -144,10 +144,10 @@ public static class Casella
                         ["ok"] = esito.ok, ["pratica"] = esito.pratica,
                         ["numero"] = esito.numero, ["errore"] = esito.errore,
                     };
-                    using var c = Richiesta(chiave, HttpMethod.Post,
+                    using var invioEsito = Richiesta(chiave, HttpMethod.Post,
                         $"/casella/messaggi/{Uri.EscapeDataString(m["id"]!.GetValue<string>())}/esito");
-                    c.Content = new StringContent(risposta.ToJsonString(), Encoding.UTF8, "application/json");
-                    using var _ = await Http.SendAsync(c);
+                    invioEsito.Content = new StringContent(risposta.ToJsonString(), Encoding.UTF8, "application/json");
+                    using var _ = await Http.SendAsync(invioEsito);
                     presi++;
                 }
             }
@@ -165,7 +165,7 @@ public static class Casella
             Stato = "senza internet";
             return 0;
         }
-        finally { Giro_.Release(); }
+        finally { GiroInCorso.Release(); }
     }
 
     static async Task<(bool ok, string? pratica, string? numero, string? errore)> Applica(

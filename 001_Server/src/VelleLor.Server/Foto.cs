@@ -128,7 +128,7 @@ public static class Foto
             cmd.Parameters.AddWithValue("$d", string.IsNullOrWhiteSpace(descrizione) ? (object)DBNull.Value : descrizione.Trim());
             cmd.Parameters.AddWithValue("$l", Numero("larghezza") ?? (object)DBNull.Value);
             cmd.Parameters.AddWithValue("$a", Numero("altezza") ?? (object)DBNull.Value);
-            cmd.Parameters.AddWithValue("$b", (long)byteFoto.Length);
+            cmd.Parameters.AddWithValue("$b", byteFoto.Length);
             cmd.Parameters.AddWithValue("$t", ora);
             cmd.ExecuteNonQuery();
         }

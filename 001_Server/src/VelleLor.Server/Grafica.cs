@@ -156,7 +156,7 @@ WHERE tipo = 'manifesto' AND eliminato = 0 ORDER BY created_at DESC")
             return Results.Json(LibreriaSanti.Elenco(db).Concat(caricati).ToList(), Js);
         });
         app.MapPost("/admin/api/santi", async (HttpRequest req) => await CaricaRisorsa(db, req, "santo"));
-        app.MapDelete("/admin/api/santi/{id:long}", (long id) => id >= 1000000
+        app.MapDelete("/admin/api/santi/{id:long}", (long id) => id >= LibreriaSanti.PrimoId
             ? Results.Json(new { message = "Immagine della libreria: non si elimina dalla galleria" }, Js, statusCode: 403)
             : EliminaRisorsa(db, id));
         app.MapGet("/admin/api/manifest-assets", (string? categoria) =>
@@ -257,7 +257,7 @@ VALUES ($uuid, 'ricordino', $n, $d, $r, $a, $f, 0, $t, $t)",
     {
         var file = Path.Combine(app.Environment.WebRootPath, "grafica", tipo + ".html");
         var html = File.ReadAllText(file);
-        var strumenti = Strumenti.Leggi(db);
+        var imp = Strumenti.Leggi(db);
 
         Dictionary<string, object?>? p = null;
         var foto = new List<(bool principale, object dati)>();
@@ -269,10 +269,10 @@ VALUES ($uuid, 'ricordino', $n, $d, $r, $a, $f, 0, $t, $t)",
             if (p == null) return Results.NotFound("Pratica non trovata");
             foreach (var r in Righe(c, "SELECT id FROM foto WHERE pratica_id = $p AND deleted = 0 ORDER BY created_at DESC", ("$p", praticaId)))
             {
-                var est = (r["id"] as string) == (p["foto_principale"] as string);
+                var principale = (r["id"] as string) == (p["foto_principale"] as string);
                 var u = "/media/foto/" + r["id"];
-                if (est) principaleUrl = u;
-                foto.Add((est, new { url = u, est = est ? 1 : 0, tipo = "foto" }));
+                if (principale) principaleUrl = u;
+                foto.Add((principale, new { url = u, est = principale ? 1 : 0, tipo = "foto" }));
             }
         }
         string S(string k) => (p?.GetValueOrDefault(k) as string) ?? "";
@@ -306,7 +306,7 @@ VALUES ($uuid, 'ricordino', $n, $d, $r, $a, $f, 0, $t, $t)",
             : "data:" + (logoFile.EndsWith(".png") ? "image/png" : logoFile.EndsWith(".webp") ? "image/webp" : "image/jpeg") + ";base64," + Convert.ToBase64String(File.ReadAllBytes(logoFile));
         var agenzia = new Dictionary<string, object?>
         {
-            ["name"] = strumenti.GetValueOrDefault("agenzia_nome") ?? "",
+            ["name"] = imp.GetValueOrDefault("agenzia_nome") ?? "",
             ["telefono"] = "", ["indirizzo"] = "",
             ["logo_url"] = logoFile == null ? "" : "/media/logo",
             ["logo_path"] = logoData, ["logo_base64"] = logoData,     // il JS di Photopea li prova tutti
@@ -328,7 +328,7 @@ $@"<div id=""banner-foto-principale"" style=""background:rgba(200,169,110,.12);b
     <button onclick=""apriGalleriaFoto()"" style=""background:rgba(124,58,237,.15);color:#a78bfa;border:1px solid rgba(124,58,237,.3);border-radius:5px;padding:.3rem .65rem;font-size:.73rem;cursor:pointer"">Galleria completa</button>
   </div>";
         var nomeDefunto = p == null ? "" : WebUtility.HtmlEncode((S("cognome") + " " + S("nome")).Trim());
-        var formato = tipo == "ricordino" ? "7x10" : strumenti.GetValueOrDefault("manifesto_formato") is { Length: > 0 } fmFoto ? fmFoto : "a3l";
+        var formato = tipo == "ricordino" ? "7x10" : imp.GetValueOrDefault("manifesto_formato") is { Length: > 0 } fmImpostato ? fmImpostato : "a3l";
 
         // ultimo disegno salvato per questa pratica
         object? salvato = null;
@@ -436,7 +436,7 @@ $@"<div id=""banner-foto-principale"" style=""background:rgba(200,169,110,.12);b
                     if (anteprima != null) TogliFile(db, esistente["anteprima"] as string);
                     Esegui(c, "UPDATE grafica_lavori SET dati = $d, formato = $f, anteprima = COALESCE($a, anteprima), updated_at = $u WHERE id = $id",
                         ("$d", json), ("$f", formato), ("$a", anteprima), ("$u", t), ("$id", esistente["id"]));
-                    id = (long?)(long)esistente["id"]!;
+                    id = (long)esistente["id"]!;
                 }
                 else
                     id = Inserisci(c, praticaId, null, null, json, formato, anteprima, t);
@@ -480,7 +480,7 @@ VALUES ($p, 'ricordino', $d, $r, $f, $a, $ar, $u, $u)",
         return Results.Json(new { success = true }, Js);
     }
 
-    static long Inserisci(Microsoft.Data.Sqlite.SqliteConnection cn, string praticaId, long? parentId, string? titolo, string json, string formato, string? anteprima, string t)
+    static long Inserisci(SqliteConnection cn, string praticaId, long? parentId, string? titolo, string json, string formato, string? anteprima, string t)
     {
         Esegui(cn, @"INSERT INTO grafica_lavori (pratica_id, tipo, parent_id, titolo_collegato, dati, formato, anteprima, created_at, updated_at)
 VALUES ($p, 'manifesto', $par, $t, $d, $f, $a, $u, $u)",
@@ -544,16 +544,16 @@ VALUES ($uuid, 'manifesto', $n, $d, $a, $f, 0, $t, $t)",
     static long? Numero(JsonElement d, string k) => d.ValueKind == JsonValueKind.Object && d.TryGetProperty(k, out var v)
         ? v.ValueKind == JsonValueKind.Number ? v.GetInt64() : v.ValueKind == JsonValueKind.String && long.TryParse(v.GetString(), out var n) ? n : null : null;
 
-    static SqliteCommand Comando(Microsoft.Data.Sqlite.SqliteConnection c, string sql, (string, object?)[] par)
+    static SqliteCommand Comando(SqliteConnection c, string sql, (string, object?)[] par)
     {
         var cmd = c.CreateCommand();
         cmd.CommandText = sql;
         foreach (var (nome, val) in par) cmd.Parameters.AddWithValue(nome, val ?? DBNull.Value);
         return cmd;
     }
-    static void Esegui(Microsoft.Data.Sqlite.SqliteConnection c, string sql, params (string, object?)[] par) { using var x = Comando(c, sql, par); x.ExecuteNonQuery(); }
-    static object? Scalare(Microsoft.Data.Sqlite.SqliteConnection c, string sql, params (string, object?)[] par) { using var x = Comando(c, sql, par); return x.ExecuteScalar(); }
-    static List<Dictionary<string, object?>> Righe(Microsoft.Data.Sqlite.SqliteConnection c, string sql, params (string, object?)[] par)
+    static void Esegui(SqliteConnection c, string sql, params (string, object?)[] par) { using var x = Comando(c, sql, par); x.ExecuteNonQuery(); }
+    static object? Scalare(SqliteConnection c, string sql, params (string, object?)[] par) { using var x = Comando(c, sql, par); return x.ExecuteScalar(); }
+    static List<Dictionary<string, object?>> Righe(SqliteConnection c, string sql, params (string, object?)[] par)
     {
         using var cmd = Comando(c, sql, par);
         using var rd = cmd.ExecuteReader();
@@ -566,7 +566,7 @@ VALUES ($uuid, 'manifesto', $n, $d, $a, $f, 0, $t, $t)",
         }
         return lista;
     }
-    static Dictionary<string, object?>? Riga(Microsoft.Data.Sqlite.SqliteConnection c, string sql, params (string, object?)[] par) =>
+    static Dictionary<string, object?>? Riga(SqliteConnection c, string sql, params (string, object?)[] par) =>
         Righe(c, sql, par).FirstOrDefault();
 
     static readonly (string, string[])[] Caratteri =

@@ -33,7 +33,7 @@ public static class LibreriaSanti
     {
         app.MapGet("/media/libreria/santi/{chiave}/{file}", async (string chiave, string file) =>
         {
-            string? p = await File_(db, chiave, file);
+            string? p = await FileLocale(db, chiave, file);
             return p == null ? Results.NotFound()
                 : Results.File(p, file.EndsWith(".webp") ? "image/webp" : "image/png");
         });
@@ -116,12 +116,12 @@ public static class LibreriaSanti
         // Prima le miniature, poi le immagini complete non ancora presenti
         foreach (Voce v in catalogo.voci)
             foreach (FileVoce f in v.file.Values)
-                await File_(db, v.chiave, f.miniatura);
+                await FileLocale(db, v.chiave, f.miniatura);
         int fatti = 0;
         foreach (Voce v in catalogo.voci)
             foreach (FileVoce f in v.file.Values)
                 if (!File.Exists(Path.Combine(cartella, v.chiave, f.nome)) &&
-                    await File_(db, v.chiave, f.nome) != null) fatti++;
+                    await FileLocale(db, v.chiave, f.nome) != null) fatti++;
         // Elimina file non più nel catalogo
         HashSet<string> previsti = catalogo.voci
             .SelectMany(v => v.file.Values.SelectMany(
@@ -135,7 +135,7 @@ public static class LibreriaSanti
             Console.WriteLine($"Libreria santi: {fatti} immagini nuove scaricate");
     }
 
-    private static async Task<string?> File_(Database db, string chiave, string file)
+    private static async Task<string?> FileLocale(Database db, string chiave, string file)
     {
         Catalogo? cat = Leggi(db);
         Voce? v = cat?.voci.FirstOrDefault(x => x.chiave == chiave);

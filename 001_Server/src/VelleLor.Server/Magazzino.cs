@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace VelleLor.Server;
 
 /// <summary>
-/// Il magazzino smartphone (Avvio e Fine passo 7).  Il magazzino vive sul
+/// Il magazzino smartphone.  Il magazzino vive sul
 /// server evviria (i ricambi sono patrimonio di sede, condivisi): il
 /// Gestionale LOCALE inoltra qui le chiamate, aggiungendo il collegamento
 /// (chiave evviria + sede) e liberando lo smartphone dalle CORS del server.

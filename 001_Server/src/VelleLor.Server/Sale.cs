@@ -69,11 +69,11 @@ public static class Sale
             using var r = cmd.ExecuteReader();
             while (r.Read()) daLiberare.Add(r.GetString(0));
         }
-        foreach (var px in daLiberare.Distinct())
+        foreach (var salaId in daLiberare.Distinct())
         {
-            using var l = c.BeginTransaction();
-            ImpostaPratica(c, l, px, null);
-            l.Commit();
+            using var tx = c.BeginTransaction();
+            ImpostaPratica(c, tx, salaId, null);
+            tx.Commit();
         }
     }
 
@@ -227,8 +227,8 @@ public static class Sale
             using var r = cmd.ExecuteReader();
             while (r.Read()) vecchie.Add(r.GetString(0));
         }
-        foreach (var px in vecchie)
-            ImpostaPratica(c, tx, px, null);
+        foreach (var vecchia in vecchie)
+            ImpostaPratica(c, tx, vecchia, null);
         ImpostaPratica(c, tx, salaId, praticaId);
         tx.Commit();
         return Results.Ok(Elenco(db));

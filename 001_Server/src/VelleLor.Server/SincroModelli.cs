@@ -134,8 +134,8 @@ public static class SincroModelli
                 if (locale != null && Convert.ToInt64(locale["sync"]) == 0 && string.CompareOrdinal(locale["updated_at"] as string ?? "", aggVps) > 0)
                     continue;
             }
-            string? z(string k) => dati[k] is null ? null : (dati[k]!.GetValueKind() == JsonValueKind.String ? dati[k]!.GetValue<string>() : dati[k]!.ToJsonString());
-            long n(string k, long d = 0) => long.TryParse(z(k), NumberStyles.Integer, CultureInfo.InvariantCulture, out var x) ? x : d;
+            string? Testo(string k) => dati[k] is null ? null : (dati[k]!.GetValueKind() == JsonValueKind.String ? dati[k]!.GetValue<string>() : dati[k]!.ToJsonString());
+            long Numero(string k, long d = 0) => long.TryParse(Testo(k), NumberStyles.Integer, CultureInfo.InvariantCulture, out var x) ? x : d;
             // i file
             var dir = Cartella(db, id);
             var file = mod["file"]?.AsObject() ?? new JsonObject();
@@ -159,10 +159,10 @@ VALUES ($id, $nome, $descr, $codice, $fn, $stato, $ver, $obb, $cond, $ord, $s, $
 ON CONFLICT(id) DO UPDATE SET nome = $nome, descrizione = $descr, codice = $codice, file_nome = $fn, stato = $stato, versione = $ver,
     obbligatorio = $obb, condizione = $cond, ordine = $ord, struttura = $s, mappa = $m, chat = $chat, updated_at = $up, deleted = $del,
     sync = -1, file_vps = $fv",
-                    ("$id", id), ("$nome", z("nome") ?? "Modello"), ("$descr", z("descrizione")), ("$codice", z("codice")), ("$fn", z("file_nome")),
-                    ("$stato", z("stato") ?? "bozza"), ("$ver", n("versione", 1)), ("$obb", n("obbligatorio")), ("$cond", z("condizione")),
-                    ("$ord", n("ordine", 100)), ("$s", z("struttura")), ("$m", z("mappa")), ("$chat", z("chat")),
-                    ("$cr", z("created_at") ?? aggVps), ("$up", aggVps), ("$del", n("deleted")), ("$fv", file.ToJsonString()));
+                    ("$id", id), ("$nome", Testo("nome") ?? "Modello"), ("$descr", Testo("descrizione")), ("$codice", Testo("codice")), ("$fn", Testo("file_nome")),
+                    ("$stato", Testo("stato") ?? "bozza"), ("$ver", Numero("versione", 1)), ("$obb", Numero("obbligatorio")), ("$cond", Testo("condizione")),
+                    ("$ord", Numero("ordine", 100)), ("$s", Testo("struttura")), ("$m", Testo("mappa")), ("$chat", Testo("chat")),
+                    ("$cr", Testo("created_at") ?? aggVps), ("$up", aggVps), ("$del", Numero("deleted")), ("$fv", file.ToJsonString()));
                 Esegui(c, "UPDATE modelli_moduli SET sync = 1 WHERE id = $id AND sync = -1", ("$id", id));
             }
         }

@@ -129,13 +129,13 @@ public static partial class Strumenti
             if (file.Length > LogoMassimo) return Results.BadRequest(Pratiche.Errore("Il logo supera i 5 MB"));
             using var ms = new MemoryStream();
             await file.CopyToAsync(ms);
-            var byte_ = ms.ToArray();
-            var ext = Foto.Estensione(byte_);           // PNG, JPG o WEBP, e basta.
+            var byteLogo = ms.ToArray();
+            var ext = Foto.Estensione(byteLogo);           // PNG, JPG o WEBP, e basta.
             if (ext is null) return Results.BadRequest(Pratiche.Errore("Il logo deve essere un'immagine PNG, JPG o WEBP"));
             var dir = Path.Combine(db.DataDir, "logo");
             Directory.CreateDirectory(dir);
             foreach (var f in Directory.GetFiles(dir, tipo + ".*")) File.Delete(f);      // sostituisce, non accumula
-            await File.WriteAllBytesAsync(Path.Combine(dir, tipo + ext), byte_);
+            await File.WriteAllBytesAsync(Path.Combine(dir, tipo + ext), byteLogo);
             return Results.Ok(new { url = "/media/" + tipo + "?v=" + DateTime.UtcNow.Ticks });
         }).DisableAntiforgery();
 
