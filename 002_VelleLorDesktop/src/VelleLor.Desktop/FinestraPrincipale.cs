@@ -17,12 +17,12 @@ internal sealed class FinestraPrincipale : Form
     {
         _indirizzo = indirizzo;
         Text = "VelleLor";
-        Icon = System.Drawing.Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
-        MinimumSize = new System.Drawing.Size(1024, 700);
-        Size = new System.Drawing.Size(1440, 900);
+        Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+        MinimumSize = new Size(1024, 700);
+        Size = new Size(1440, 900);
         StartPosition = FormStartPosition.CenterScreen;
         WindowState = FormWindowState.Maximized;
-        BackColor = System.Drawing.Color.FromArgb(13, 17, 40);
+        BackColor = Color.FromArgb(13, 17, 40);
         Controls.Add(_web);
         Load += async (_, _) => await AvviaAsync();
     }
@@ -67,7 +67,7 @@ internal sealed class FinestraPrincipale : Form
             // Download ("Salva PDF"…) → finestra "Salva con nome..." di Windows
             _web.CoreWebView2.DownloadStarting += (_, e) =>
             {
-                Microsoft.Web.WebView2.Core.CoreWebView2Deferral rinvio = e.GetDeferral();
+                CoreWebView2Deferral rinvio = e.GetDeferral();
                 BeginInvoke(new Action(() =>
                 {
                     try
@@ -105,11 +105,11 @@ internal sealed class FinestraPrincipale : Form
 
             _web.CoreWebView2.Navigate(_indirizzo);
         }
-        catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException)
+        catch (WebView2RuntimeNotFoundException)
         {
-            System.Windows.Forms.MessageBox.Show(
+            MessageBox.Show(
                 "Manca un componente di Windows (Microsoft Edge WebView2).\n\nScaricalo gratis da https://go.microsoft.com/fwlink/p/?LinkId=2124703, installalo e riapri VelleLor.",
-                "VelleLor", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                "VelleLor", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             Close();
         }
     }

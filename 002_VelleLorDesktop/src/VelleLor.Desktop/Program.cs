@@ -14,7 +14,7 @@ internal static class Program
         {
             if (!primaIstanza)
             {
-                System.Windows.Forms.MessageBox.Show("VelleLor è già aperto.", "VelleLor", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+                MessageBox.Show("VelleLor è già aperto.", "VelleLor", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
             ApplicationConfiguration.Initialize();
@@ -29,13 +29,13 @@ internal static class Program
             }
             catch (Exception errore)
             {
-                System.Windows.Forms.MessageBox.Show("Il programma non è riuscito ad avviarsi:\n\n" + errore.Message, "VelleLor", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                MessageBox.Show("Il programma non è riuscito ad avviarsi:\n\n" + errore.Message, "VelleLor", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
 
             try
             {
-                System.Windows.Forms.Application.Run(new FinestraPrincipale($"http://127.0.0.1:{porta}/"));
+                Application.Run(new FinestraPrincipale($"http://127.0.0.1:{porta}/"));
             }
             finally
             {
